@@ -1,0 +1,4 @@
+namespace MivoVel.Engine.Diagnostics
+{
+    public delegate void LogMessageEventHandler(LogMessageEventArgs e);
+}

@@ -1,0 +1,110 @@
+using System;
+using MivoVel.Engine.Transactions.Framework;
+using MivoVel.Engine.Content;
+using MivoVel.Engine.RemoteHost;
+using System.IO;
+using MivoVel.Engine.Diagnostics;
+using MivoVel.Engine.Configuration;
+using MivoVel.Engine.Utilities;
+
+namespace MivoVel.Engine.Transactions.Logic
+{
+  public class TransactionConsumeContent : ITransactionBehavior
+  {
+    /// <summary>
+    /// The success result of this transaction behavior.
+    /// 
+    /// *
+    /// This will only be set to true if we
+    /// successfully installed the target content
+    /// via the content installer.
+    /// *
+    /// </summary>
+    bool _installSuccess;
+
+    public bool InstallSuccess
+    {
+      get { return _installSuccess; }
+    }
+
+    /// <summary>
+    /// The info object to manage our transaction behavior.
+    /// </summary>
+    ArchiveInfo _info;
+
+    public ArchiveInfo Info
+    {
+      get { return _info; }
+      set { _info = value; }
+    }
+
+    /// <summary>
+    /// This is the target file we will attempt to install.
+    /// </summary>
+    FileInfo _targetFile;
+
+    public FileInfo TargetFile
+    {
+      get { return _targetFile; }
+      set { _targetFile = value; }
+    }
+
+    /// <summary>
+    /// This is the ContentInstaller we will use to install the 
+    /// content when the time is right.
+    /// </summary>
+    ContentInstaller _contentInstaller;
+
+    public ContentInstaller Installer
+    {
+      get { return _contentInstaller; }
+      set { _contentInstaller = value; }
+    }
+
+    public void Start(Transaction transaction, TransactionEngine engine)
+    {
+      _installSuccess = false;
+
+      if (this.TargetFile != null && this.TargetFile.Exists && this._contentInstaller != null)
+      {
+        if (Info.InstallerInfo == null)
+        {
+          // Deserialize the installer info file the DA Content Service gave us
+          Info.InstallerInfo = this._contentInstaller.GetInstallInfo(this.TargetFile.FullName);
+        }
+
+        // If there were no errors in the deserialization of the torrent file
+        if (Info.InstallerInfo.Error == TorrentFileError.ERROR_NONE)
+        {
+          // Start installing the content for the target archive
+          _installSuccess = this._contentInstaller.InstallContent(Info.InstallerInfo, AppSettings.DeleteDownloadsAfterInstall);
+        }
+      }
+
+      engine.CompleteTransaction(transaction);
+    }
+
+    public void Cancel(Transaction transaction, TransactionEngine engine)
+    {
+      throw new Exception("The method or operation is not implemented.");
+    }
+
+    public void Pause(Transaction transaction, TransactionEngine engine)
+    {
+      throw new Exception("The method or operation is not implemented.");
+    }
+
+    public void Resume(Transaction transaction, TransactionEngine engine)
+    {
+      throw new Exception("The method or operation is not implemented.");
+    }
+
+    public void Complete(Transaction transaction, TransactionEngine engine)
+    {
+    }
+
+    public void Fail(Transaction transaction, TransactionEngine engine)
+    {
+    }
+  }
+}
