@@ -19,6 +19,7 @@ namespace MivoVel.Engine.Content
             UNKNOWN,
             OFFER,
             ADDIN,
+            MODULE,
         }
 
         public enum eErrors

@@ -1,7 +1,5 @@
 using MivoVel.Engine.Networking;
 using MivoVel.Engine.Utilities;
-using MivoVel.Engine.Transactions.Utilities;
-using MivoVel.Engine.Security;
 
 namespace MivoVel.Engine.Downloading
 {

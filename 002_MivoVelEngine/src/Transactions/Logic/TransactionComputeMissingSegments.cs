@@ -4,7 +4,6 @@ using MivoVel.Engine.Transactions.Framework;
 using System.IO;
 using MivoVel.Engine.Content;
 using MivoVel.Engine.Utilities;
-using MivoVel.Engine.Caching;
 using System.Diagnostics;
 using MivoVel.Engine.Diagnostics;
 

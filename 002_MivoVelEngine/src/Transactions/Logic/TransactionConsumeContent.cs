@@ -1,10 +1,8 @@
 using System;
 using MivoVel.Engine.Transactions.Framework;
 using MivoVel.Engine.Content;
-using MivoVel.Engine.RemoteHost;
 using System.IO;
 using MivoVel.Engine.Diagnostics;
-using MivoVel.Engine.Configuration;
 using MivoVel.Engine.Utilities;
 
 namespace MivoVel.Engine.Transactions.Logic
@@ -74,7 +72,7 @@ namespace MivoVel.Engine.Transactions.Logic
         }
 
         // If there were no errors in the deserialization of the torrent file
-        if (Info.InstallerInfo.Error == TorrentFileError.ERROR_NONE)
+        if (Info.InstallerInfo.Error == InstallInfo.eErrors.ERR_NONE)
         {
           // Start installing the content for the target archive
           _installSuccess = this._contentInstaller.InstallContent(Info.InstallerInfo, AppSettings.DeleteDownloadsAfterInstall);
