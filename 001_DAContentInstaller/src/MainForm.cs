@@ -620,8 +620,8 @@ namespace DAContentInstaller
                   if (entry.Type == InstallerEntry.eType.CONTENTID)
                   {
                      // Queue it up if we have an extracted zip
-                     if (entry.ManifestState == (int)ManifestData.eState.INSTALLED ||
-                         entry.ManifestState == (int)ManifestData.eState.EXTRACTED)
+                     if (entry.ManifestState == (int)ContentManifestState.ConsumeSuccess ||
+                         entry.ManifestState == (int)ContentManifestState.ExtractSuccess)
                      {
                         m_installQueue.Enqueue(entry);
                         entry.Status = InstallerEntry.eStatus.QUEUED;
@@ -748,11 +748,11 @@ namespace DAContentInstaller
 
          // An error while reading the package skips both steps, leaving bInstallOk false so the
          // entry ends as ERROR.
-         if (installinfo.Error == InstallInfo.eErrors.NONE)
+         if (installinfo.Error == InstallInfo.eErrors.ERR_NONE)
          {
             // An entry the service already extracted skips extraction; the archive counters are
             // then set to full so the total bar treats that stage as complete.
-            if (entry.ManifestState != (int)ManifestData.eState.EXTRACTED)
+            if (entry.ManifestState != (int)ContentManifestState.ExtractSuccess)
             {
                bExtractOk = _contentInstaller.ExtractContent(installinfo);
             }
@@ -838,7 +838,7 @@ namespace DAContentInstaller
                {
                   // Reports the outcome back under the same request id the service supplied when
                   // the row was created.
-                  _highLevelClient.SendMsgExternalConsume(entryResult.RequestId, (int)(ManifestData.eState.INSTALLED_AND_CONSUMED));
+                  _highLevelClient.SendMsgExternalConsume(entryResult.RequestId, (int)(ContentManifestState.ConsumeSuccess));
                }
             }
 
@@ -848,7 +848,7 @@ namespace DAContentInstaller
                // Send error back to DAU
                if (_highLevelClient != null)
                {
-                  _highLevelClient.SendMsgExternalConsume(entryResult.RequestId, (int)(ManifestData.eState.ERROR));
+                  _highLevelClient.SendMsgExternalConsume(entryResult.RequestId, (int)(ContentManifestState.ConsumeFail));
                }
             }
 

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -12,6 +14,30 @@ namespace MivoVel.Tests
             string path = Path.Combine(Path.GetTempPath(), "mivovel-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(path);
             return path;
+        }
+
+        /// <summary>
+        /// Writes a .dazip: Manifest.xml at the root naming one AddIn, and one file under Contents/addins.
+        /// </summary>
+        public static string MakeDazip(string folder, string uid)
+        {
+            string path = Path.Combine(folder, uid + ".dazip");
+            string manifest = "<Manifest Type=\"AddIn\"><AddInsList><AddInItem UID=\"" + uid + "\"><Version>1.0</Version>" +
+                "<FileList><Folder src=\"addins\" Type=\"AddIn\"/></FileList></AddInItem></AddInsList></Manifest>";
+            using (ZipOutputStream zip = new ZipOutputStream(File.Create(path)))
+            {
+                AddEntry(zip, "Manifest.xml", manifest);
+                AddEntry(zip, "Contents/addins/" + uid + "/readme.txt", new string('x', 50000));
+            }
+            return path;
+        }
+
+        static void AddEntry(ZipOutputStream zip, string name, string text)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            zip.PutNextEntry(new ZipEntry(name) { Size = data.Length });
+            zip.Write(data, 0, data.Length);
+            zip.CloseEntry();
         }
     }
 }
