@@ -366,7 +366,7 @@ namespace MivoVel.Engine.Networking
         public void Initialize()
         {
             Header = new ControlPacketHeader();
-            Header.MessageId = MessageIdentifier.RequestManifest;
+            Header.MessageId = MessageIdentifier.Configure;
             MyDocumentsDAPath = String.Empty;
         }
 
