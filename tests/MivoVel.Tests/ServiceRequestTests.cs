@@ -18,10 +18,23 @@ namespace MivoVel.Tests
     /// The service's request jobs: the real ServiceEngine and its ControlServer, the game's side
     /// through ControlClient (GameStub.GameClient), and the nginx stand-in as download server.
     /// </summary>
-    public class ServiceRequestTests : IClassFixture<DownloadServer>
+    public class ServiceRequestTests : IClassFixture<DownloadServer>, IDisposable
     {
         const int WAIT = 30000;
         readonly DownloadServer _server;
+        readonly List<string> _published = new List<string>();
+
+        /// <summary>
+        /// Removes the files of this test's packages from the staging folder.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (string contentId in _published)
+            {
+                File.Delete(Path.Combine(InstallEnvironment.GetInfoDirectory().FullName, contentId + ".info"));
+                DataFile(contentId).Delete();
+            }
+        }
 
         public ServiceRequestTests(DownloadServer server)
         {
@@ -78,6 +91,7 @@ namespace MivoVel.Tests
         /// </summary>
         string Publish(string contentId, bool slow, int size, int segmentSize, string dataUrl = null)
         {
+            _published.Add(contentId);
             string dazip = TestDirs.MakeDazip(_server.Files, contentId, size);
             GameStub.Program.WriteInfo(dazip, dataUrl ?? DownloadServer.URL + (slow ? "slow/" : "") + contentId + ".dazip",
                 segmentSize, "parent", contentId, "1.0", Path.Combine(_server.Files, contentId + ".info"));
