@@ -1,11 +1,14 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Linq;
 using System.Threading;
 using System.Net.Sockets;
 using System.Collections.Generic;
 using MivoVel.Engine.Interface;
 using MivoVel.Engine.Networking;
-using MivoVel.Engine.Service;
 using MivoVel.Engine.Utilities;
 using Xunit;
 
@@ -14,23 +17,31 @@ namespace MivoVel.Tests
     public class EngineTests
     {
         [Fact]
-        public void ConfigureAnswersManifestReadyAndWritesManifest()
+        public void ServiceStartsBeatsAnswersConfigureAndSavesManifestOnStop()
         {
             string myDocs = TestDirs.New();
-            ServiceEngine engine = new ServiceEngine();
-            engine.OnStart(new string[0]);
-            try
+            using (UdpClient heartbeat = new UdpClient(new IPEndPoint(IPAddress.Loopback, AppSettings.UDPPort)))
             {
-                HighLevelClient client = new HighLevelClient();
-                ManualResetEvent ready = new ManualResetEvent(false);
-                client.RegisterPacketHandler((sender, e) => { if (sender is ControlPacketManifestReady) ready.Set(); });
-                Assert.True(client.Connect());
-                client.SendMsgConfigure(myDocs);
-                Assert.True(ready.WaitOne(10000));
-            }
-            finally
-            {
-                engine.OnStop();
+                heartbeat.Client.ReceiveTimeout = 30000;
+                ProcessStartInfo psi = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(myDocs, "svc.lock") + " MivoVelSvc.Service.exe");
+                psi.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                psi.UseShellExecute = false;
+                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+                using (Process service = Process.Start(psi))
+                {
+                    IPEndPoint from = null;
+                    Assert.Equal("DADMALIVE\0", Encoding.ASCII.GetString(heartbeat.Receive(ref from)));
+
+                    HighLevelClient client = new HighLevelClient();
+                    ManualResetEvent ready = new ManualResetEvent(false);
+                    client.RegisterPacketHandler((sender, e) => { if (sender is ControlPacketManifestReady) ready.Set(); });
+                    Assert.True(client.Connect());
+                    client.SendMsgConfigure(myDocs);
+                    Assert.True(ready.WaitOne(10000));
+
+                    Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                    Assert.True(service.WaitForExit(30000));
+                }
             }
             Assert.True(File.Exists(Path.Combine(myDocs, "Settings", "Manifest.xml")));
         }
