@@ -237,14 +237,17 @@ namespace MivoVel.Tests
         }
 
         [Fact]
-        public void UnreachableDataEndsInDownloadFailed()
+        public void UnreachableInfoOrDataEndsInDownloadFailed()
         {
             string id = NewId();
             string infoUrl = Publish(id, false, 20000, 16384, DownloadServer.URL + "missing/" + id + ".dazip");
+            string missingInfo = NewId();
             using (Session session = new Session(TestDirs.New()))
             {
                 Create(session, id, infoUrl);
                 session.WaitForState(id, ContentManifestState.DownloadFailed);
+                session.Send("create", "parent", missingInfo, "1.0", DownloadServer.URL + missingInfo + ".info");
+                session.WaitForState(missingInfo, ContentManifestState.DownloadFailed);
             }
         }
 

@@ -499,7 +499,7 @@ namespace MivoVel.Engine.Service
             try
             {
                 long fileSize =  DownloadData.GetFileSize(sDownloadURL);
-                bDiskSpaceOK = FileHelpers.DiskSpaceCheck(fileSize, downloadFolder);
+                bDiskSpaceOK = fileSize != -1 && FileHelpers.DiskSpaceCheck(fileSize, downloadFolder);
             }
             catch (Exception ex)
             {
