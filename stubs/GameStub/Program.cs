@@ -43,10 +43,7 @@ namespace GameStub
                 return 1;
             }
 
-            ControlPacketConfigure configure = new ControlPacketConfigure();
-            configure.Initialize();
-            configure.MyDocumentsDAPath = args[0];
-            client.Send(configure);
+            client.Send(CreatePacket(new string[] { "configure", args[0] }));
             if (args.Length > 2)
             {
                 client.Send(CreatePacket(args.Skip(2).ToArray()));
@@ -93,6 +90,11 @@ namespace GameStub
         {
             switch (command[0])
             {
+                case "configure":
+                    ControlPacketConfigure configure = new ControlPacketConfigure();
+                    configure.Initialize();
+                    configure.MyDocumentsDAPath = command[1];
+                    return configure;
                 case "create":
                     ControlPacketCreateRequest create = new ControlPacketCreateRequest();
                     create.Initialize();

@@ -53,23 +53,13 @@ namespace MivoVel.Tests
                 Directory.CreateDirectory(Path.Combine(myDocs, "Settings"));
                 Engine.OnStart(new string[0]);
                 Assert.True(Game.Connect());
-                Send("configure");
+                Send("configure", MyDocs);
                 Assert.NotNull(Game.WaitFor<ControlPacketManifestReady>(p => true, WAIT));
             }
 
             public void Send(params string[] command)
             {
-                if (command[0] == "configure")
-                {
-                    ControlPacketConfigure configure = new ControlPacketConfigure();
-                    configure.Initialize();
-                    configure.MyDocumentsDAPath = MyDocs;
-                    Game.Send(configure);
-                }
-                else
-                {
-                    Game.Send(GameStub.Program.CreatePacket(command));
-                }
+                Game.Send(GameStub.Program.CreatePacket(command));
             }
 
             public ControlPacketContentManifestEntry WaitForState(string contentId, ContentManifestState state)
