@@ -53,5 +53,28 @@ namespace MivoVel.Tests
             Assert.False(File.Exists(Path.Combine(myDocs, "escape.txt")));
             Assert.False(File.Exists(Path.Combine(myDocs, "temp", "escape.txt")));
         }
+
+        [Fact]
+        public void InstallNeedsTheExtractionAndKeepsToItsFolders()
+        {
+            string myDocs = TestDirs.New();
+            Directory.CreateDirectory(Path.Combine(myDocs, "Settings"));
+            File.WriteAllText(Path.Combine(myDocs, "Settings", "keep.txt"), "keep");
+            ContentInstaller installer = new ContentInstaller(myDocs);
+
+            // Not extracted first: nothing is installed and the package stays
+            string dazip = TestDirs.MakeDazip(TestDirs.New(), "unextracted");
+            Assert.False(installer.InstallContent(installer.GetInstallInfo(dazip), true));
+            Assert.True(File.Exists(dazip));
+
+            string upward = WriteZip(Path.Combine(TestDirs.New(), "upward.dazip"),
+                "<Manifest Type=\"AddIn\"><AddInsList><AddInItem UID=\"upward\"><Version>1.0</Version>" +
+                "<FileList><Folder src=\"../../../Settings\" Type=\"AddIn\"/></FileList></AddInItem></AddInsList></Manifest>",
+                "Contents/addins/a.txt");
+            InstallInfo info = installer.GetInstallInfo(upward);
+            Assert.True(installer.ExtractContent(info));
+            Assert.False(installer.InstallContent(info, true));
+            Assert.True(File.Exists(Path.Combine(myDocs, "Settings", "keep.txt")));
+        }
     }
 }

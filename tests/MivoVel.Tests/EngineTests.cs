@@ -75,6 +75,22 @@ namespace MivoVel.Tests
         }
 
         [Fact]
+        public void ClientReportsTheServerClosingTheConnection()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ControlClient client = new ControlClient();
+            ManualResetEvent disconnected = new ManualResetEvent(false);
+            client.OnNotifyServerDisconnected += () => disconnected.Set();
+
+            Assert.True(client.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            listener.AcceptSocket().Close();
+            Assert.True(disconnected.WaitOne(5000));
+            client.Close();
+            listener.Stop();
+        }
+
+        [Fact]
         public void SparseFileIsRebuiltToTheArchiveSize()
         {
             FileInfo file = new FileInfo(Path.Combine(TestDirs.New(), "data.dazip"));

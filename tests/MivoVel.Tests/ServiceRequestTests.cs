@@ -1,14 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using GameStub;
 using MivoVel.Engine.Content;
 using MivoVel.Engine.Downloading;
 using MivoVel.Engine.HighPerformanceIO;
+using MivoVel.Engine.Interface;
 using MivoVel.Engine.Networking;
 using MivoVel.Engine.Service;
+using MivoVel.Engine.Transactions.Framework;
+using MivoVel.Engine.Transactions.Logic;
 using MivoVel.Engine.Utilities;
 using Xunit;
 
@@ -47,12 +52,19 @@ namespace MivoVel.Tests
             public readonly ServiceEngine Engine = new ServiceEngine();
             public readonly GameClient Game = new GameClient();
 
-            public Session(string myDocs)
+            /// <summary>
+            /// Starts the engine and configures it from the game's side, after the packets of before.
+            /// </summary>
+            public Session(string myDocs, params string[] before)
             {
                 MyDocs = myDocs;
                 Directory.CreateDirectory(Path.Combine(myDocs, "Settings"));
                 Engine.OnStart(new string[0]);
                 Assert.True(Game.Connect());
+                if (before.Length > 0)
+                {
+                    Send(before);
+                }
                 Send("configure", MyDocs);
                 Assert.NotNull(Game.WaitFor<ControlPacketManifestReady>(p => true, WAIT));
             }
@@ -116,6 +128,13 @@ namespace MivoVel.Tests
                 session.WaitForState(id, ContentManifestState.Downloaded);
                 session.WaitForState(id, ContentManifestState.Verified);
                 Assert.NotNull(session.Game.WaitFor<ControlPacketRequestProgress>(p => p.RequestId == requestId && p.CurrentFileSize == p.TotalFileSize, WAIT));
+
+                // Created again once verified: kept as it is, not downloaded again
+                List<ContentManifestState> states = new List<ContentManifestState>();
+                session.Game.PacketReceived += p => { if (p is ControlPacketContentManifestEntry entry && entry.ContentID == id) lock (states) states.Add(entry.State); };
+                session.Send("create", "parent", id, "1.0", infoUrl);
+                Thread.Sleep(2000);
+                lock (states) Assert.Equal(new[] { ContentManifestState.Verified }, states.ToArray());
             }
             Assert.Equal(File.ReadAllBytes(Path.Combine(_server.Files, id + ".dazip")), File.ReadAllBytes(DataFile(id).FullName));
         }
@@ -232,12 +251,18 @@ namespace MivoVel.Tests
             string id = NewId();
             string infoUrl = Publish(id, false, 20000, 16384, DownloadServer.URL + "missing/" + id + ".dazip");
             string missingInfo = NewId();
-            using (Session session = new Session(TestDirs.New()))
+            // A manifest request before the configure packet is answered by nothing
+            using (Session session = new Session(TestDirs.New(), "manifest"))
             {
                 Create(session, id, infoUrl);
                 session.WaitForState(id, ContentManifestState.DownloadFailed);
                 session.Send("create", "parent", missingInfo, "1.0", DownloadServer.URL + missingInfo + ".info");
-                session.WaitForState(missingInfo, ContentManifestState.DownloadFailed);
+                int requestId = session.WaitForState(missingInfo, ContentManifestState.DownloadFailed).RequestId;
+
+                // No .info yet, so no zip file name
+                session.Send("zipname", requestId.ToString());
+                ControlPacketZipFilenameResponse? zip = session.Game.WaitFor<ControlPacketZipFilenameResponse>(p => p.RequestId == requestId, WAIT);
+                Assert.Equal(string.Empty, zip.Value.ZipFilename);
             }
         }
 
@@ -287,6 +312,70 @@ namespace MivoVel.Tests
             Assert.False(finished);
         }
 
+        static T WaitForTransactionEnd<T>(List<object> ended, T behavior)
+        {
+            Assert.True(SpinWait.SpinUntil(() => { lock (ended) return ended.Contains(behavior); }, WAIT));
+            return behavior;
+        }
+
+        [Fact]
+        public void PausedDownloadTransactionsRestartOnResume()
+        {
+            string id = NewId();
+            string infoUrl = Publish(id, true, 100000, 65536);
+            ArchiveInfo info = ArchiveInfo.LoadFromFileInfo(new FileInfo(Path.Combine(_server.Files, id + ".info")));
+            NotificationInterface notifications = new NotificationInterface();
+            TransactionEngine engine = new TransactionEngine(notifications);
+            List<object> completed = new List<object>();
+            List<object> failed = new List<object>();
+            notifications.OnNotification_TransactionComplete += (s, e) => { lock (completed) completed.Add(((Transaction)s).Behavior); };
+            notifications.OnNotification_TransactionFail += (s, e) => { lock (failed) failed.Add(((Transaction)s).Behavior); };
+
+            TransactionDownloadInfo infoDownload = new TransactionDownloadInfo { DownloadURL = infoUrl, DestinationDirectory = new DirectoryInfo(TestDirs.New()) };
+            TransactionDownloadFile fileDownload = new TransactionDownloadFile { Info = info, DestinationDirectory = new DirectoryInfo(TestDirs.New()) };
+            Collector writer = new Collector();
+            TransactionDownloadPartialFile partial = new TransactionDownloadPartialFile { DownloadURL = info.DownloadURL, Segment = info.Segments[1], DestinationDirectory = new DirectoryInfo(TestDirs.New()), BufferedWriter = writer };
+            foreach (ITransactionBehavior behavior in new ITransactionBehavior[] { infoDownload, fileDownload, partial })
+            {
+                Transaction t = engine.LaunchTransaction(behavior, null);
+                engine.PauseTransaction(t);
+                engine.ResumeTransaction(t);
+            }
+
+            Assert.NotNull(WaitForTransactionEnd(completed, infoDownload).Info);
+            Assert.Equal(info.FileSize, WaitForTransactionEnd(completed, fileDownload).DownloadedFile.Length);
+            Assert.True(SpinWait.SpinUntil(() => { lock (writer.Writes) return writer.Writes.Sum(w => w.Length) >= info.Segments[1].Length; }, WAIT));
+            Assert.Empty(failed);
+        }
+
+        [Fact]
+        public void SwarmWaitsForItsOtherSegmentsWhenOneFails()
+        {
+            string id = NewId();
+            byte[] data = new byte[131072];
+            new Random(1).NextBytes(data);
+            string folder = TestDirs.New();
+            string whole = Path.Combine(folder, id + ".dazip");
+            File.WriteAllBytes(whole, data);
+            // The server holds the first segment only, so the second one fails at once
+            File.WriteAllBytes(Path.Combine(_server.Files, id + ".dazip"), data.Take(65536).ToArray());
+            GameStub.Program.WriteInfo(whole, DownloadServer.URL + "slow/" + id + ".dazip", 65536, "parent", id, "1.0", Path.Combine(folder, id + ".info"));
+
+            TransactionSwarmStream swarm = new TransactionSwarmStream();
+            swarm.Info = ArchiveInfo.LoadFromFileInfo(new FileInfo(Path.Combine(folder, id + ".info")));
+            swarm.MissingSegments = swarm.Info.Segments;
+            swarm.DestinationDirectory = new DirectoryInfo(TestDirs.New());
+            NotificationInterface notifications = new NotificationInterface();
+            List<object> completed = new List<object>();
+            notifications.OnNotification_TransactionComplete += (s, e) => { lock (completed) completed.Add(((Transaction)s).Behavior); };
+            new TransactionEngine(notifications).LaunchTransaction(swarm, null);
+
+            WaitForTransactionEnd(completed, swarm);
+            Assert.Single(swarm.Failures);
+            byte[] local = File.ReadAllBytes(Path.Combine(swarm.DestinationDirectory.FullName, id + ".dazip"));
+            Assert.Equal(new ArraySegment<byte>(data, 0, 65536), new ArraySegment<byte>(local, 0, 65536));
+        }
+
         [Fact]
         public void MissingSegmentsFlagOnlyTheCorruptedSegment()
         {
@@ -296,9 +385,13 @@ namespace MivoVel.Tests
             GameStub.Program.WriteInfo(dazip, DownloadServer.URL + "seg.dazip", 16384, "parent", "seg", "1.0", infoPath);
             ArchiveInfo info = ArchiveInfo.LoadFromFileInfo(new FileInfo(infoPath));
 
+            // Segment 5's bytes past the length of the short last segment 6 are changed too
             using (FileStream stream = File.OpenWrite(dazip))
             {
                 stream.Seek(2 * 16384 + 10, SeekOrigin.Begin);
+                stream.WriteByte(0xFF);
+                stream.WriteByte(0x00);
+                stream.Seek(5 * 16384 + 16000, SeekOrigin.Begin);
                 stream.WriteByte(0xFF);
                 stream.WriteByte(0x00);
             }
@@ -307,7 +400,16 @@ namespace MivoVel.Tests
             Assert.Equal(info.Segments.Count, present.Count);
             for (int i = 0; i < present.Count; i++)
             {
-                Assert.Equal(i != 2, present[i]);
+                Assert.Equal(i != 2 && i != 5, present[i]);
+            }
+
+            // A block for a missing file, or past the end of the file, is refused at once
+            long end = new FileInfo(dazip).Length;
+            foreach (string target in new[] { dazip + ".missing", dazip })
+            {
+                Task<bool> write = Task.Run(() => FileHelpers.WriteBinaryBlockToFileSegment(new FileInfo(target), new byte[10], end - 5, 10));
+                Assert.True(write.Wait(5000));
+                Assert.False(write.Result);
             }
         }
     }

@@ -222,7 +222,7 @@ public class ContentInstaller
 
 	public bool InstallContent(InstallInfo installInfo, bool bDeleteAfterInstall)
 	{
-		bool bRetVal = true;
+		bool bRetVal = false;
 
 		try
 		{
@@ -242,6 +242,7 @@ public class ContentInstaller
 				DirectoryInfo tempDirInfo = new DirectoryInfo(sTempExtractLocation);
 				if (tempDirInfo.Exists)
 				{
+					bRetVal = true;
 					foreach (string UID in installInfo.UIDs)
 					{
 						// Exit if an error occurred
@@ -259,6 +260,14 @@ public class ContentInstaller
 								string sSource = sTempExtractLocation + "Contents" + Path.DirectorySeparatorChar + fld.Source;
                                 string sDestination = _myDocumentsDAPath + Path.DirectorySeparatorChar + fld.Destination.Replace("%UID", UID);
 
+								// Source and destination must stay inside their folders
+								if (!IsPathInsideFolder(sSource, sTempExtractLocation) || !IsPathInsideFolder(sDestination, _myDocumentsDAPath))
+								{
+									bRetVal = false;
+									LogMessageGenerator.Generate(this, EventLogEntryType.Error, "Error installing " + UID + " folder: " + fld.Source + ", path lies outside its folder.");
+									break;
+								}
+
 								if (DoesDirectoryExist(sSource))
 								{
 									// Debug info
@@ -272,6 +281,7 @@ public class ContentInstaller
 									catch (Exception ex)
 									{
 										LogMessageGenerator.Generate(this, EventLogEntryType.Error, "Error installing directory: " + sSource + " to: " + sDestination + ", exception: " + ex.ToString() + ", stacktrace: " + ex.StackTrace);
+										bRetVal = false;
 									}
 								}
 								else
@@ -759,7 +769,7 @@ public class ContentInstaller
 					// Open file
 					try
 					{
-						using (FileStream streamWriter = fInfo.OpenWrite())
+						using (FileStream streamWriter = fInfo.Create())
 						{
 							int size = 8192;
 							byte[] data = new byte[size];

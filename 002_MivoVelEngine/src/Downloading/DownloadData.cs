@@ -80,7 +80,7 @@ namespace MivoVel.Engine.Downloading
             {
                 return null;
             }
-            return Create(url, destFolder, 0, (int)filesize);
+            return Create(url, destFolder, 0, filesize);
         }
         
         /// <summary>
@@ -173,7 +173,7 @@ namespace MivoVel.Engine.Downloading
 
             try
             {
-                request = WebRequest.Create(url);
+                request = GetRequest(url, -1, -1);
                 request.Method = "HEAD";
                 response = request.GetResponse();
                 filesize = response.ContentLength;
@@ -210,7 +210,7 @@ namespace MivoVel.Engine.Downloading
                 httpRequest.Timeout = AppSettings.HttpTimeout;
                 if (offset != -1 && size != -1)
                 {
-                    httpRequest.AddRange((int)offset, (int)offset + (int)size);
+                    httpRequest.AddRange(offset, offset + size - 1);
                 }
                 request.Credentials = CredentialCache.DefaultCredentials;
 			}
@@ -224,7 +224,7 @@ namespace MivoVel.Engine.Downloading
         private static void AddRangeHack(HttpWebRequest request, long offset, long size)
         {
             MethodInfo dynMethod = typeof(WebHeaderCollection).GetMethod("AddWithoutValidate", BindingFlags.NonPublic | BindingFlags.Instance);
-            dynMethod.Invoke(request.Headers, new object[] { "Range", string.Format("bytes={0}-{1}", offset, offset + size) });
+            dynMethod.Invoke(request.Headers, new object[] { "Range", string.Format("bytes={0}-{1}", offset, offset + size - 1) });
         }
 	}
 }

@@ -132,11 +132,16 @@ namespace MivoVel.Engine.Networking
             if (_asyncCallBack == null)
                 _asyncCallBack = new AsyncCallback(OnDataReceived);
 
+            // Close may run on another thread and clear the field
+            Socket clientSocket = _clientSocket;
+            if (clientSocket == null)
+                throw new ObjectDisposedException("_clientSocket");
+
             ControlContext dataContext = new ControlContext();
-            dataContext.EndPoint = _clientSocket;
+            dataContext.EndPoint = clientSocket;
 
             // Wait for data asynchronously 
-            _asyncResult = _clientSocket.BeginReceive(dataContext.DataBuffer, 0,
+            _asyncResult = clientSocket.BeginReceive(dataContext.DataBuffer, 0,
                                                     dataContext.DataBuffer.Length,
                                                     SocketFlags.None,
                                                     _asyncCallBack, dataContext);
@@ -156,6 +161,13 @@ namespace MivoVel.Engine.Networking
                     // Notify event watchers
                     if (OnNotifyDataReceived != null)
                         OnNotifyDataReceived(dataContext, numBytesReceived);
+                }
+                else
+                {
+                    // The server closed the connection
+                    if (OnNotifyServerDisconnected != null)
+                        OnNotifyServerDisconnected();
+                    return;
                 }
 
                 // Yield thread to check for events
@@ -187,10 +199,11 @@ namespace MivoVel.Engine.Networking
                     default:
                         // two possible reasons for exceptions occuring here...
                         // 1) Exception is fatal - i.e. connection is gone or some network condition has happened
-                        // and we ignore it (User must re-connect)
                         // 2) Exception is specific to a particular packet - i.e. user sent a bad packet is propagated through network stack
                         // and gets thrown here.
-                        // This would be resolve by sending feedback to user.
+                        // Either way no further receive is posted, so the user must re-connect.
+                        if(OnNotifyServerDisconnected != null)
+                            OnNotifyServerDisconnected();
                         break;
                 }
             }

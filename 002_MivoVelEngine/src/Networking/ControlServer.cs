@@ -137,6 +137,16 @@ namespace MivoVel.Engine.Networking
             catch (Exception exc)
             {
                 LogMessageGenerator.Generate(this, System.Diagnostics.EventLogEntryType.Error, "OnClientConnect error: " + exc.ToString());
+
+                // keep accepting new connections
+                try
+                {
+                    _listenSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
+                }
+                catch (Exception acceptExc)
+                {
+                    LogMessageGenerator.Generate(this, System.Diagnostics.EventLogEntryType.Error, "OnClientConnect accept error: " + acceptExc.ToString());
+                }
             }
         }
 

@@ -598,6 +598,7 @@ namespace MivoVel.Engine.Service
                     ControlPacketRequestManifest packet = (ControlPacketRequestManifest)sender;
                     lock (ContentManifest.ManifestLock)
                     {
+                        if (_contentManifest != null)
                         foreach (ContentManifestEntry entry in _contentManifest.Entries)
                         {
                             ControlPacketContentManifestEntry entryUpdate = new ControlPacketContentManifestEntry();
@@ -641,19 +642,6 @@ namespace MivoVel.Engine.Service
                                 packetCreateRequest.Version,
                                 string.Empty, true, out entryFound);
 
-                            entry.State = packetCreateRequest.bStartDownload ? ContentManifestState.PartiallyDownloaded : ContentManifestState.NotDownloaded;
-
-                            ControlPacketContentManifestEntry entryUpdate = new ControlPacketContentManifestEntry();
-                            entryUpdate.Initialize();
-                            entryUpdate.RequestId = requestId;
-                            entry.InfoURL = packetCreateRequest.DownloadURL;
-                            entryUpdate.ParentContentId = packetCreateRequest.ParentContentID;
-                            entryUpdate.ContentID = packetCreateRequest.ContentID;
-                            entryUpdate.Version = packetCreateRequest.Version;
-                            entryUpdate.State = entry.State;
-
-                            this.MultiCastPacketToConnectedClients(entryUpdate);
-
                             if (entry != null)
                             {
                                 lock (ContentManifest.ManifestLock)
@@ -671,6 +659,22 @@ namespace MivoVel.Engine.Service
                                     }
                                 }
                             }
+
+                            if (!contentAlreadyVerified)
+                            {
+                                entry.State = packetCreateRequest.bStartDownload ? ContentManifestState.PartiallyDownloaded : ContentManifestState.NotDownloaded;
+                            }
+
+                            ControlPacketContentManifestEntry entryUpdate = new ControlPacketContentManifestEntry();
+                            entryUpdate.Initialize();
+                            entryUpdate.RequestId = requestId;
+                            entry.InfoURL = packetCreateRequest.DownloadURL;
+                            entryUpdate.ParentContentId = packetCreateRequest.ParentContentID;
+                            entryUpdate.ContentID = packetCreateRequest.ContentID;
+                            entryUpdate.Version = packetCreateRequest.Version;
+                            entryUpdate.State = entry.State;
+
+                            this.MultiCastPacketToConnectedClients(entryUpdate);
 
                             if (needToCancelTransactions || contentAlreadyVerified == false)
                             {
@@ -976,7 +980,7 @@ namespace MivoVel.Engine.Service
                         packetResponseZipFilename.Initialize();
                         packetResponseZipFilename.RequestId = packetRequestZipFilename.RequestId;
                         packetResponseZipFilename.ZipFilename = string.Empty;
-                        if (entry != null)
+                        if (entry != null && entry.Info != null)
                         {
                             packetResponseZipFilename.ZipFilename = InstallEnvironment.GetDataDirectory().FullName
                                 + "\\" + entry.Info.SafeDataFileName;

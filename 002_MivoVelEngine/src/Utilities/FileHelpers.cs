@@ -40,7 +40,8 @@ namespace MivoVel.Engine.Utilities
             bool bSuccess = false;
             // nFailCount counts only caught exceptions; each one is logged and followed by a pause
             // of AppSettings.BinaryWriteRetryTimeout before the next attempt, up to
-            // AppSettings.BinaryWriteRetryCount attempts.
+            // AppSettings.BinaryWriteRetryCount attempts. A missing file or a block outside it
+            // fails at once.
             int nFailCount = 0;
 
             while (!bSuccess && nFailCount < AppSettings.BinaryWriteRetryCount)
@@ -63,6 +64,10 @@ namespace MivoVel.Engine.Utilities
                             fs.Flush();
                             bSuccess = true;
                         }
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
                 catch (Exception e)
@@ -222,7 +227,7 @@ namespace MivoVel.Engine.Utilities
                     //Non-sparse file, just keep allocating until it's the right size.
                     //This is generally only done on non-NTFS file systems.
                     int WRITE_BLOCK_SIZE = (1024 * 1024);
-                    int nCumulativeWriteBlockSize = 0;
+                    long nCumulativeWriteBlockSize = 0;
                     byte[] dummyBlock = new byte[WRITE_BLOCK_SIZE];
                     // FileMode.Append starts at the end of the file; the file does not exist on
                     // this path, so appending builds it from zero length.
@@ -236,7 +241,7 @@ namespace MivoVel.Engine.Utilities
                             // MB.
                             if (nCumulativeWriteBlockSize + WRITE_BLOCK_SIZE > expectedSize)
                             {
-                                nWriteBlockSize = (int)expectedSize - nCumulativeWriteBlockSize;
+                                nWriteBlockSize = (int)(expectedSize - nCumulativeWriteBlockSize);
                                 byte[] lastDummyBlock = new byte[nWriteBlockSize];
                                 fs.Write(lastDummyBlock, 0, nWriteBlockSize);
                             }

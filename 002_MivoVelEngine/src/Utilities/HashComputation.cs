@@ -64,17 +64,20 @@ namespace MivoVel.Engine.Utilities
                         if (bytesRead > 0)
                         {
                             bytesProcessed += bytesRead;
-                            hashComputeProvider.TransformBlock(buffer, 0, (int)segmentLength, buffer, 0);
+                            hashComputeProvider.TransformBlock(buffer, 0, bytesRead, buffer, 0);
                         }
                         else
                         {
-                            System.Threading.Thread.Sleep(0);
+                            // The file ended early (truncated while hashing)
+                            break;
                         }
                     }
 
                     hashComputeProvider.TransformFinalBlock(buffer, 0, 0);
 
-                    return hashComputeProvider.Hash;
+                    byte[] hash = hashComputeProvider.Hash;
+                    hashComputeProvider.Clear();
+                    return hash;
                 }
             }
             catch (Exception)

@@ -127,7 +127,7 @@ namespace MivoVel.Engine.Utilities
                     loc += stream.Read(segBuffer, 0, (int)info.Size);
 
                     // Compute a SHA1 hash for this block of data:
-                    info.SHA1 = shaSegment.ComputeHash(segBuffer);
+                    info.SHA1 = shaSegment.ComputeHash(segBuffer, 0, (int)info.Size);
 
                     // Add this segment block into the big ol' file hash:
                     shaFile.TransformBlock(segBuffer, 0, (int)info.Size, segBuffer, 0);
@@ -141,6 +141,8 @@ namespace MivoVel.Engine.Utilities
                 // Close off the file hash and get the result:
                 shaFile.TransformFinalBlock(segBuffer, 0, 0);
                 _SHA1 = shaFile.Hash;
+                shaSegment.Clear();
+                shaFile.Clear();
             }// using(FileStream stream...)
 
             // Offsets are used on the network side to request specific segments

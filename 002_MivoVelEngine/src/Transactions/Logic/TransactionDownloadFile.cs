@@ -19,8 +19,8 @@ namespace MivoVel.Engine.Transactions.Logic
     public class TransactionDownloadFile : ITransactionBehavior
     {
         /// <summary>
-        /// Null before Start, after Complete and after any cancel; Cancel, Pause and Resume treat
-        /// null as never started and fail the transaction.
+        /// Null before Start, after Complete and after any cancel but a pause; Cancel, Pause and
+        /// Resume treat null as never started and fail the transaction.
         /// </summary>
         private DownloadSession _session;
 
@@ -111,8 +111,8 @@ namespace MivoVel.Engine.Transactions.Logic
                 engine.FailTransaction(transaction);
                 return;
             }
-            // Pausing discards the session rather than keeping it for later.
-            CancelSession();
+            // Pausing stops the session but keeps it, so Resume can restart the download.
+            _session.Cancel();
         }
 
         public void Resume(Transaction transaction, TransactionEngine engine)
@@ -137,7 +137,6 @@ namespace MivoVel.Engine.Transactions.Logic
 
         public void Fail(Transaction transaction, TransactionEngine engine)
         {
-            CancelSession();
             LogMessageGenerator.Generate( this, System.Diagnostics.EventLogEntryType.Error, "TransactionDownloadFile failed. transaction: " + (transaction == null).ToString());
             // Each piece of context is checked for null first because Fail can run before Start
             // has set anything.
@@ -154,6 +153,7 @@ namespace MivoVel.Engine.Transactions.Logic
             {
                 LogMessageGenerator.Generate(this, System.Diagnostics.EventLogEntryType.Error, "TransactionDownloadFile failure session: " + this._session.DownloadingTo);
             }
+            CancelSession();
         }
 
         private void OnDownloadComplete(object sender, System.EventArgs e)

@@ -87,7 +87,8 @@ namespace MivoVel.Engine.Transactions.Logic
             }
             else
             {
-                CancelSession();
+                // Keep the session, so Resume can restart the download
+                _session.Cancel();
             }
         }
         
@@ -111,7 +112,6 @@ namespace MivoVel.Engine.Transactions.Logic
         
         public void Fail(Transaction transaction, TransactionEngine engine)
         {
-            CancelSession();
 			LogMessageGenerator.Generate(this, EventLogEntryType.Error, "TransactionDownloadInfo failed. transaction: " + (transaction == null));
 			LogMessageGenerator.Generate(this, EventLogEntryType.Error, "TransactionDownloadInfo download URL: " + _downloadURL );
 			if( _info != null )
@@ -127,6 +127,7 @@ namespace MivoVel.Engine.Transactions.Logic
 			{
 				LogMessageGenerator.Generate(this, EventLogEntryType.Error, "TransactionDownloadInfo failure session: " + _session.DownloadingTo );
 			}
+            CancelSession();
 
         }
         

@@ -99,8 +99,8 @@ namespace MivoVel.Engine.Transactions.Logic
             // Begin the downloading of this and we're done, just pass it on:
             try
             {
-                if (!_session.ThreadedDownload(_downloadURL, DestinationDirectory.FullName, (int)_segment.Offset,
-                    (int)_segment.Length))
+                if (!_session.ThreadedDownload(_downloadURL, DestinationDirectory.FullName, _segment.Offset,
+                    _segment.Length))
                 {
                     engine.FailTransaction(transaction);
 
@@ -160,8 +160,8 @@ namespace MivoVel.Engine.Transactions.Logic
 				return;
 			}
 
-            // Clean up the network seession:
-            CancelSession();
+            // Stop the network session, but keep it so Resume can restart the download:
+            _session.Cancel();
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace MivoVel.Engine.Transactions.Logic
             // While we still have workable downloads, keep going
             // otherwise, end the whole transaction.
 
-            bool shouldFail = true;
+            bool shouldFail = _activeTransactions.Count == 0;
             if (_activeTransactions.Count == 0)
             {
                 if (LaunchNextBatch(AppSettings.MaxActiveDownloadSegments))
