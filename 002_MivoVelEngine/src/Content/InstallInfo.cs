@@ -79,7 +79,7 @@ namespace MivoVel.Engine.Content
             {
                 int i = m_sArchiveName.LastIndexOf(".");
                 int p = m_sArchiveName.LastIndexOf(Path.DirectorySeparatorChar);
-                if (i != -1 && p != -1)
+                if (i > p)
                 {
                     return m_sArchiveName.Substring(p + 1, i - p - 1);
                 }

@@ -133,8 +133,8 @@ namespace MivoVel.Engine.Downloading
             _totalStreamSize = totalStreamSize;
             _currentFileSize = currentFileSize;
             _totalFileSize = totalFileSize;
-            _streamPercent = (int)(((double)currentStreamSize / (double)totalStreamSize) * 100.0);
-            _filePercent = (int)(((double)currentFileSize / (double)totalFileSize) * 100.0);
+            _streamPercent = totalStreamSize > 0 ? (int)(((double)currentStreamSize / (double)totalStreamSize) * 100.0) : 0;
+            _filePercent = totalFileSize > 0 ? (int)(((double)currentFileSize / (double)totalFileSize) * 100.0) : 0;
         }
 
         public DownloadEventArgs(string downloadState)
@@ -167,6 +167,8 @@ namespace MivoVel.Engine.Downloading
                     return "Threaded download failed.";
                 case eErrors.ERR_DOWNLOAD_CANCELLED:
                     return "Download cancelled.";
+                case eErrors.ERR_DOWNLOAD_STREAM_NULL:
+                    return "Download stream was null.";
             }
             return "Unknown error.";
         }

@@ -43,7 +43,7 @@ namespace MivoVel.Engine.Networking
         /// </summary>
         public bool IsServiceRunning()
         {
-            bool bRunning = true;
+            bool bRunning = false;
 
             try
             {
@@ -51,9 +51,9 @@ namespace MivoVel.Engine.Networking
 
                 foreach (System.ServiceProcess.ServiceController service in services)
                 {
-                    if (service.ServiceName == "MivoVelSvc" && service.Status != System.ServiceProcess.ServiceControllerStatus.Running)
+                    if (service.ServiceName == "MivoVelSvc")
                     {
-                        bRunning = false;
+                        bRunning = service.Status == System.ServiceProcess.ServiceControllerStatus.Running;
                         break;
                     }
                 }

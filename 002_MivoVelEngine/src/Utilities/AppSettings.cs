@@ -242,6 +242,7 @@ namespace MivoVel.Engine.Utilities
               }
             }
           }
+          key.Close();
         }
         else
         {
@@ -351,7 +352,7 @@ namespace MivoVel.Engine.Utilities
         }
         else
         {
-          sExtractError = "Override for " + key + " found in registry but wrong type (expected: " + m_Kind.ToString() + ", found: " + Kind.ToString() + ")\n";
+          sExtractError = "Override for " + key + "\\" + this.Name + " found in registry but wrong type (expected: " + m_Kind.ToString() + ", found: " + Kind.ToString() + ")\n";
         }
       }
     }

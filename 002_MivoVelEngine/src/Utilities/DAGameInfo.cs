@@ -102,6 +102,7 @@ namespace MivoVel.Engine.Utilities
                         LogMessageGenerator.Generate(this, EventLogEntryType.Error,
                             "Couldn't locate Dragon Age install path in registry: " + daKey.Name + ", Path");
                     }
+                    daKey.Close();
                 }
                 else
                 {

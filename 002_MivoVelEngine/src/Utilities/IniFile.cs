@@ -42,7 +42,7 @@ namespace MivoVel.Engine.Utilities
                         while ((sData = sr.ReadLine()) != null)
                         {
                             // read key/value
-                            string[] sKeyVal = sData.Split(new char[] { '=' });
+                            string[] sKeyVal = sData.Split(new char[] { '=' }, 2);
 
                             // ignore duplicates of keys
                             string sTemp;

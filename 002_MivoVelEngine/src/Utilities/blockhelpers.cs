@@ -23,6 +23,12 @@ namespace MivoVel.Engine.Utilities
                 throw new System.ArgumentException();
             }
 
+            // Nothing to copy, and the indexes may lie at the end of the arrays
+            if (count == 0)
+            {
+                return;
+            }
+
             // The following fixed statement pins the location of the src and dst objects
             // in memory so that they will not be moved by garbage collection.
             fixed (byte* pSrc = &src[srcIndex], pDst = &dst[dstIndex])
