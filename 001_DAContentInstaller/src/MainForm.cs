@@ -227,7 +227,7 @@ namespace DAContentInstaller
                bool bFoundLanguage = m_DAIniFile.TryGetValue("Locale", out sLanguage);
 
                // could be in full form of fr-FR or fr-CA so parse and get 2 character language only, no caps
-               int index = sLanguage.IndexOf('-');
+               int index = bFoundLanguage ? sLanguage.IndexOf('-') : -1;
                if (index != -1)
                {
                   m_locStrings.Language = sLanguage.Substring(0, index).ToLower();

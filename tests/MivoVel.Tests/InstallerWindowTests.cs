@@ -55,6 +55,8 @@ namespace MivoVel.Tests
             string myDocs = MyDocs(home);
             string dazip = Path.Combine(TestDirs.New(), "broken.dazip");
             File.WriteAllText(dazip, "not a zip archive");
+            // Settings without a Locale line keep the default language
+            File.WriteAllText(Path.Combine(myDocs, "Settings", "DragonAge.ini"), "Other=1\r\n");
 
             using (Process window = StartWindow(home, "-auto -file " + dazip))
             {
@@ -68,6 +70,7 @@ namespace MivoVel.Tests
                 window.Kill();
                 Assert.Single(logs);
                 Assert.Contains("Invalid zip archive", File.ReadAllText(logs[0]));
+                Assert.Contains("Language set to: en", File.ReadAllText(logs[0]));
             }
         }
 
