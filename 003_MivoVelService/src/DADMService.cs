@@ -1,8 +1,8 @@
 /*
  * Runs the update engine as a Windows service. OnStart builds and starts one ServiceEngine and
  * then lowers the process priority. OnStop stops the engine and clears the field, so a later start
- * makes a fresh one. Exceptions from starting or stopping are caught and written to the event log
- * rather than rethrown.
+ * makes a fresh one. Exceptions from starting or stopping are caught and written to the event log;
+ * a failed start is then rethrown with the field cleared, so the service stops and can be started again.
  */
 using System;
 using System.ServiceProcess;
@@ -44,6 +44,8 @@ namespace MivoVel.Service
                 LogMessageGenerator.Generate(this,
                     System.Diagnostics.EventLogEntryType.Error,
                     "Error trying to start service: " + e.ToString());
+                _engine = null;
+                throw;
             }
         }
 
