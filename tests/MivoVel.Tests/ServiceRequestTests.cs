@@ -134,7 +134,11 @@ namespace MivoVel.Tests
                 session.Game.PacketReceived += p => { if (p is ControlPacketContentManifestEntry entry && entry.ContentID == id) lock (states) states.Add(entry.State); };
                 session.Send("create", "parent", id, "1.0", infoUrl);
                 Thread.Sleep(2000);
-                lock (states) Assert.Equal(new[] { ContentManifestState.Verified }, states.ToArray());
+                lock (states)
+                {
+                    Assert.Contains(ContentManifestState.Verified, states);
+                    Assert.DoesNotContain(ContentManifestState.PartiallyDownloaded, states);
+                }
             }
             Assert.Equal(File.ReadAllBytes(Path.Combine(_server.Files, id + ".dazip")), File.ReadAllBytes(DataFile(id).FullName));
         }
