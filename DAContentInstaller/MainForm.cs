@@ -203,8 +203,8 @@ namespace DAContentInstaller
          m_locStrings = new Localization();
          m_logBuffer  = new List<string>();
 
-         // Receives the loaded localization file name from Load; nothing later reads it.
-         string sLocFilename = string.Empty;
+         // Receives the error text from Load when loading fails; nothing later reads it.
+         string sLocError = string.Empty;
          // Any exception in language or XML loading is logged and setup continues.
          try
          {
@@ -239,7 +239,7 @@ namespace DAContentInstaller
             string sXMLPath = FindUpdaterXMLPath();
 
             // Short-circuits, so Load is only attempted with a non-empty path.
-            bool bLoadedXML = (!string.IsNullOrEmpty(sXMLPath) && m_locStrings.Load(sXMLPath, out sLocFilename));
+            bool bLoadedXML = (!string.IsNullOrEmpty(sXMLPath) && m_locStrings.Load(sXMLPath, out sLocError));
             if (bLoadedXML == false)
             {
                this.Close();
@@ -724,13 +724,13 @@ namespace DAContentInstaller
          // is attempted at all.
          InstallInfo     installinfo = _contentInstaller.GetInstallInfo(entry.Filename);
 
-         bool bGameIsBuildOrGreater = false;
+         bool bValidVersionCompare = false;
          // With these defaults, a version check that throws raises no warning and installation
          // goes ahead.
          int nVersionCallResult = 0;
          try
          {
-            nVersionCallResult = InstallInfo.IsVersionGreater(installinfo.GameVersionRequired, m_GameInfo.ExeMajorMinorVersion, out bGameIsBuildOrGreater);
+            nVersionCallResult = InstallInfo.IsVersionGreater(installinfo.GameVersionRequired, m_GameInfo.ExeMajorMinorVersion, out bValidVersionCompare);
          }
          catch (Exception e)
          {
@@ -738,7 +738,7 @@ namespace DAContentInstaller
          }
 
          // warn if the content requires a newer game version than the one installed
-         if (bGameIsBuildOrGreater && nVersionCallResult > 0)
+         if (bValidVersionCompare && nVersionCallResult > 0)
          {
             LogMessageGenerator.Generate(this, EventLogEntryType.Warning, entry.Filename + " requires Dragon Age version " + installinfo.GameVersionRequired + " and only " + m_GameInfo.ExeMajorMinorVersion + " is installed.");
             // The version warning is only counted and never stops the install; the total is
@@ -947,7 +947,7 @@ namespace DAContentInstaller
                {
                   // send and request
                   LogMessageGenerator.Generate(this, EventLogEntryType.Information, "Requesting zip filename for: " + entry.RequestId);
-                  _highLevelClient.SengMsgRequestZipFilename(entry.RequestId);
+                  _highLevelClient.SendMsgRequestZipFilename(entry.RequestId);
                }
                else
                {

@@ -674,22 +674,22 @@ public class ContentInstaller
 		        XmlAttribute itemUID = UIDItem.Attributes["UID"];
 		        if (itemUID != null)
 		        {
-                   string thUID =  itemUID.InnerText.ToLower();
-			        if (UID.ToLower() == thUID.ToLower())
+                   string sItemUID =  itemUID.InnerText.ToLower();
+			        if (UID.ToLower() == sItemUID.ToLower())
 			        {
-				        string tVer = string.Empty;
+				        string sItemVersion = string.Empty;
 
 				        XmlNode itemVer = UIDItem.SelectSingleNode("Version");
 				        if (itemVer != null) 
 				        {
-					        tVer = itemVer.InnerText;
+					        sItemVersion = itemVer.InnerText;
 				        }
 				        else
 				        {
-					        tVer = "0.0";
+					        sItemVersion = "0.0";
 				        }
 
-				        return (CompareVersionStrings(version, tVer) >= 0);
+				        return (CompareVersionStrings(version, sItemVersion) >= 0);
 			        }
 		        }
 	        }
@@ -889,38 +889,38 @@ public class ContentInstaller
 		//  1 versionA is later than versionB
 		// -1 versionA is earlier than versionB
 
-		int a1, b1, a2, b2, a3, b3, a4, b4;
-		if (GetVersionFromString(versionA, out a1, out b1, out a2, out b2) &&
-			GetVersionFromString(versionB, out a3, out b3, out a4, out b4))
+		int majorA, minorA, stageA, revisionA, majorB, minorB, stageB, revisionB;
+		if (GetVersionFromString(versionA, out majorA, out minorA, out stageA, out revisionA) &&
+			GetVersionFromString(versionB, out majorB, out minorB, out stageB, out revisionB))
 		{
-			if (a1 == a3)
+			if (majorA == majorB)
 			{
-				if (b1 == b3)
+				if (minorA == minorB)
 				{
-					if (a2 == a4)
+					if (stageA == stageB)
 					{
-						if (b2 == b4)
+						if (revisionA == revisionB)
 						{
 							return 0;
 						}
 						else
 						{
-							return (IntCastBool(b2 > b4) * 2) - 1; 
+							return (IntCastBool(revisionA > revisionB) * 2) - 1; 
 						}
 					}
 					else
 					{
-						return (IntCastBool(a2 > a4) * 2) - 1; 
+						return (IntCastBool(stageA > stageB) * 2) - 1; 
 					}
 				}
 				else
 				{
-					return (IntCastBool(b1 > b3) * 2) - 1; 
+					return (IntCastBool(minorA > minorB) * 2) - 1; 
 				}
 			}
 			else
 			{
-				return (IntCastBool(a1 > a3) * 2) - 1; 
+				return (IntCastBool(majorA > majorB) * 2) - 1; 
 			}
 		}
 

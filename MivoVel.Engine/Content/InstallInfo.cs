@@ -105,8 +105,8 @@ namespace MivoVel.Engine.Content
         public IEnumerable<FolderEntry> GetFolderEntry(string sUID)
         {
             List<FolderEntry> lEntries = null;
-            bool b = m_InstallMap.TryGetValue(sUID, out lEntries);
-            if (b)
+            bool bFound = m_InstallMap.TryGetValue(sUID, out lEntries);
+            if (bFound)
             {
                 for (int i = 0; i < lEntries.Count; ++i)
                 {
@@ -359,10 +359,10 @@ namespace MivoVel.Engine.Content
             {
                 // get UID list details
                 string sListItemXPath;
-                string sUIDVersionList;
+                string sListType;
                 int nListType;
                 XmlNode rootList;
-                if (!m_ParentInstaller.GetListDetails(manifestRoot, installTypeAttrib, out sUIDVersionList, out sListItemXPath, out nListType, out rootList))
+                if (!m_ParentInstaller.GetListDetails(manifestRoot, installTypeAttrib, out sListType, out sListItemXPath, out nListType, out rootList))
                 {
                     return eErrors.ERR_LIST_DETAILS_MISSING;
                 }
@@ -429,11 +429,11 @@ namespace MivoVel.Engine.Content
                     // Look through file items and extract install stuff
                     foreach (XmlNode nodeFileItem in lstFiles.ChildNodes)
                     {
-                        string displayname;
+                        string contentsSource;
                         string fileType;
                         string xmlType;
                         string fileSource;
-                        if (!ContentInstaller.GetFileItemDetails(nodeFileItem, out displayname, out fileType, out xmlType, out fileSource))
+                        if (!ContentInstaller.GetFileItemDetails(nodeFileItem, out contentsSource, out fileType, out xmlType, out fileSource))
                         {
                             LogMessageGenerator.Generate(this, System.Diagnostics.EventLogEntryType.Error, "ExtractManifest Unknown FileItem type: " + xmlType);
                             return eErrors.ERR_FILEITEM_DETAILS_MISSING;

@@ -170,7 +170,7 @@ namespace MivoVel.Engine.Networking
         /// <summary>
         /// Request a filename for a zip file to send to the app.
         /// </summary>
-        public void SengMsgRequestZipFilename(int nRequestId)
+        public void SendMsgRequestZipFilename(int nRequestId)
         {
             byte[] packetData = null;
             using (MemoryStream ms = new MemoryStream())

@@ -32,13 +32,13 @@ namespace MivoVel.Engine.Utilities
             bool bOK = true;
             sError = string.Empty;
 
-            XmlDocument m_xmlDoc = new XmlDocument();
-            m_xmlDoc.XmlResolver = null;
+            XmlDocument xmlDoc = new XmlDocument();
+            xmlDoc.XmlResolver = null;
             m_StringTables.Clear();
 
             try
             {
-                m_xmlDoc.Load(sXMLFilename);
+                xmlDoc.Load(sXMLFilename);
             }
             catch (Exception exc)
             {
@@ -49,7 +49,7 @@ namespace MivoVel.Engine.Utilities
             if (bOK)
             {
                 // root node has to exist
-                XmlElement root = m_xmlDoc.DocumentElement;
+                XmlElement root = xmlDoc.DocumentElement;
                 if (root != null)
                 {
                     XmlNode app = root.SelectSingleNode("application");

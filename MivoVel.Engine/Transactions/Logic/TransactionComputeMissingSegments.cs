@@ -37,7 +37,7 @@ namespace MivoVel.Engine.Transactions.Logic
     public void Start(Transaction transaction, TransactionEngine engine)
     {
       // Assume failure
-      bool bFlag = false;
+      bool bSuccess = false;
 
       // If we have all the needed params
       if (transaction != null && engine != null && _targetFile != null && _info != null)
@@ -49,13 +49,13 @@ namespace MivoVel.Engine.Transactions.Logic
         if (_missingSegments != null)
         {
           // Success
-          bFlag = true;
+          bSuccess = true;
         }
       }
 
       if (engine != null)
       {
-        if (bFlag == true)
+        if (bSuccess == true)
         {
           // Mark this transaction as finished
           engine.CompleteTransaction(transaction);

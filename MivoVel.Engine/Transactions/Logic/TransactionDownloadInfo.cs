@@ -138,16 +138,16 @@ namespace MivoVel.Engine.Transactions.Logic
                 DownloadSession session = (DownloadSession)sender;
                 if (session.UserData != null && session.UserData is TransactionDownloadInfoUserData)
                 {
-                    TransactionDownloadInfoUserData session_userData = (TransactionDownloadInfoUserData)session.UserData;
+                    TransactionDownloadInfoUserData userData = (TransactionDownloadInfoUserData)session.UserData;
                     FileInfo fileInfo = new FileInfo(((DownloadSession)sender).DownloadingTo);
                     _info = ArchiveInfo.LoadFromFileInfo(fileInfo);
                     if (_info != null)
                     {
-                        session_userData.Engine.CompleteTransaction(session_userData.Transaction);
+                        userData.Engine.CompleteTransaction(userData.Transaction);
                     }
                     else
                     {
-                        session_userData.Engine.FailTransaction(session_userData.Transaction);
+                        userData.Engine.FailTransaction(userData.Transaction);
                     }
                 }
             }
