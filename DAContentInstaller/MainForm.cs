@@ -385,7 +385,7 @@ namespace DAContentInstaller
          try
          {
             // Throws if m_GameInfo is null, which the catch below turns into a logged miss.
-            sXMLPath = m_GameInfo.InstallPath + Path.DirectorySeparatorChar + "data" + Path.DirectorySeparatorChar + "MivoVel.xml";
+            sXMLPath = m_GameInfo.InstallPath + Path.DirectorySeparatorChar + AppSettings.DA_UPDATER_LOCALIZATION_XML_FOLDER + Path.DirectorySeparatorChar + AppSettings.DA_UPDATER_LOCALIZATION_XML_FILENAME;
 
             // check if file exists
             FileInfo fileinfo = new FileInfo(sXMLPath);
@@ -410,7 +410,7 @@ namespace DAContentInstaller
             // Parent is null for a root folder, which throws here and is caught as a miss.
             if (dirinfo.Parent.Exists == true)
             {
-               sXMLPath = dirinfo.Parent.FullName + Path.DirectorySeparatorChar + "data" + Path.DirectorySeparatorChar + "MivoVel.xml";
+               sXMLPath = dirinfo.Parent.FullName + Path.DirectorySeparatorChar + AppSettings.DA_UPDATER_LOCALIZATION_XML_FOLDER + Path.DirectorySeparatorChar + AppSettings.DA_UPDATER_LOCALIZATION_XML_FILENAME;
 
                FileInfo fileinfo = new FileInfo(sXMLPath);
                if (fileinfo.Exists == true)
@@ -427,7 +427,7 @@ namespace DAContentInstaller
 
          try
          {
-            sXMLPath = Application.StartupPath + Path.DirectorySeparatorChar + "MivoVel.xml";
+            sXMLPath = Application.StartupPath + Path.DirectorySeparatorChar + AppSettings.DA_UPDATER_LOCALIZATION_XML_FILENAME;
 
             FileInfo fileinfo = new FileInfo(sXMLPath);
             if (fileinfo.Exists == true)
@@ -446,7 +446,7 @@ namespace DAContentInstaller
             // This code should really only be hit on dev machines that aren't part of normal process
             // so trying to find files in current directory and it's subs is a bit dicey since it may
             // cause changes in behavior depending on the current user directory
-            sXMLPath = System.Environment.CurrentDirectory + Path.DirectorySeparatorChar + "MivoVel.xml";
+            sXMLPath = System.Environment.CurrentDirectory + Path.DirectorySeparatorChar + AppSettings.DA_UPDATER_LOCALIZATION_XML_FILENAME;
 
             FileInfo fileinfo = new FileInfo(sXMLPath);
             if (fileinfo.Exists == true)
@@ -899,8 +899,8 @@ namespace DAContentInstaller
          if (m_bRestartGame == true)
          {
             ProcessStartInfo psi = new ProcessStartInfo();
-            psi.FileName = "daorigins.exe";
-            psi.Arguments = "-prcreboot";
+            psi.FileName = AppSettings.DRAGON_AGE_EXE_NAME;
+            psi.Arguments = AppSettings.DRAGON_AGE_REBOOT_FLAGS;
 
             try
             {
@@ -1231,7 +1231,7 @@ namespace DAContentInstaller
          try
          {
             // The handle is closed at once; only whether it could be opened matters.
-            mutexDA = Mutex.OpenExisting("dragonage");
+            mutexDA = Mutex.OpenExisting(AppSettings.DRAGON_AGE_MUTEX_NAME);
             mutexDA.Close();
          }
          catch (WaitHandleCannotBeOpenedException)

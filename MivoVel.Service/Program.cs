@@ -5,6 +5,7 @@
 using System;
 using System.ServiceProcess;
 using System.Threading;
+using MivoVel.Engine.Utilities;
 
 namespace MivoVel.Service
 {
@@ -19,7 +20,7 @@ namespace MivoVel.Service
 
             var namedMutex =
                 new Mutex(true,
-                    @"Global\DragonAgeOriginsUpdaterService",
+                    AppSettings.DA_UPDATER_SERVICE_MUTEX_NAME,
                     out singleInstance);
 
             if (!singleInstance) return;

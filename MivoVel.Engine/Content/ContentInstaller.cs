@@ -151,7 +151,7 @@ public class ContentInstaller
 
 		InstallInfo retInfo = new InstallInfo(sArchiveName, this);
 
-		if (retInfo.Error == 0)
+		if (retInfo.Error == InstallInfo.eErrors.ERR_NONE)
 		{
 			LogMessageGenerator.Generate(this, EventLogEntryType.Information, "Successfully processed manifest.");
 		}
@@ -231,7 +231,7 @@ public class ContentInstaller
 			bool bInvalidParameter = false;
 
             // First time acquire may be null, this is ok we still want to continue and install content
-			bool bMutexOpen = AcquireXMLMutex("DragonAgeAddInsXML", out AddInXMLMutex, out bInvalidParameter);
+			bool bMutexOpen = AcquireXMLMutex(AppSettings.DA_ADDIN_XML_MUTEX_NAME, out AddInXMLMutex, out bInvalidParameter);
 			bool bMutexOk = bMutexOpen ? true : bInvalidParameter;
 
             string sTempExtractLocation = _myDocumentsDAPath + _tempRelativePath + installInfo.ArchiveNameNoExtensionNoPath + Path.DirectorySeparatorChar;

@@ -367,11 +367,11 @@ namespace MivoVel.Engine.Content
                     return eErrors.ERR_LIST_DETAILS_MISSING;
                 }
 
-                if (nListType == 1)
+                if (nListType == (int)eInstallType.OFFER)
                 {
                     m_nType = eInstallType.OFFER;
                 }
-                else if (nListType == 2)
+                else if (nListType == (int)eInstallType.ADDIN)
                 {
                     m_nType = eInstallType.ADDIN;
                 }

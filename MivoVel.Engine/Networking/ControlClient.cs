@@ -71,7 +71,7 @@ namespace MivoVel.Engine.Networking
 
                 // set up appropriate buffers for transfer protocol
                 // Note this must correspond with code in Control.cs DataPacket handling
-                _clientSocket.ReceiveBufferSize = 8192; // waiting for 8k of data
+                _clientSocket.ReceiveBufferSize = ControlContext.BUFFER_SIZE; // waiting for 8k of data
                 
                 // Make the connection
                 IPEndPoint serverEndPoint = new IPEndPoint(address, portNumber);

@@ -302,7 +302,7 @@ namespace MivoVel.Engine.Networking
                             {
                                 Thread.Sleep(0);
                                 _workerSockets[i].DontFragment = true;
-                                _workerSockets[i].ReceiveBufferSize = 8192;
+                                _workerSockets[i].ReceiveBufferSize = ControlContext.BUFFER_SIZE;
                                  _workerSockets[i].Send(packetData);
                                 Thread.Sleep(0);
                             }

@@ -228,7 +228,7 @@ namespace MivoVel.Engine.Service
                             {
                                 lock (ContentManifest.ManifestLock)
                                 {
-                                    if (entry.SwarmAttempts < 5)
+                                    if (entry.SwarmAttempts < MivoVel.Engine.Transactions.Logic.TransactionSwarmStream.MAX_DOWNLOAD_FAILS)
                                     {
                                         entry.SwarmAttempts++;
                                         bCanSwarm = true;

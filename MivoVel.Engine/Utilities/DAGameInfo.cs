@@ -87,7 +87,7 @@ namespace MivoVel.Engine.Utilities
                 if (daKey != null)
                 {
                     string value;
-                    DARegistryEntry pathReg = new DARegistryEntry("Path", RegistryValueKind.String);
+                    DARegistryEntry pathReg = new DARegistryEntry(AppSettings.DA_INSTALL_PATH_VALUENAME, RegistryValueKind.String);
                     pathReg.ExtractFromKey(daKey, out value);
                     // Only a valid registry entry sets the install path; otherwise the path stays
                     // empty and the version step below logs and skips.
@@ -124,7 +124,7 @@ namespace MivoVel.Engine.Utilities
                 {
                     // The executable is looked up in the bin_ship subfolder of the install path,
                     // with the platform separator between the parts.
-                    string exePath = m_sInstallPath + Path.DirectorySeparatorChar + "bin_ship" + Path.DirectorySeparatorChar + "daorigins.exe";
+                    string exePath = m_sInstallPath + Path.DirectorySeparatorChar + AppSettings.DRAGON_AGE_EXE_FOLDER + Path.DirectorySeparatorChar + AppSettings.DRAGON_AGE_EXE_NAME;
                     FileInfo DaExeFileInfo = new FileInfo(exePath);
                     if (DaExeFileInfo.Exists)
                     {
