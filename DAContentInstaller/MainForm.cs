@@ -1561,7 +1561,7 @@ namespace DAContentInstaller
             }
 
             // Logs the full command line, executable path included, before parsing.
-            LogMessageGenerator.Generate(this, EventLogEntryType.Information, "" + line + "");
+            LogMessageGenerator.Generate(this, EventLogEntryType.Information, line);
 
             if (aArgs.Length > 1)
             {

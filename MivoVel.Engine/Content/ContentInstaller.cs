@@ -204,8 +204,7 @@ public class ContentInstaller
 		try
 		{
 			AddInXMLMutex = Mutex.OpenExisting(sMutexName);
-			bool timedOut = false;
-			bRetVal = AddInXMLMutex.WaitOne(20000, timedOut);
+			bRetVal = AddInXMLMutex.WaitOne(20000, false);
 			LogMessageGenerator.Generate(this, EventLogEntryType.Information, "After waiting on mutex signal value is: " + bRetVal);
 		}
 		catch (WaitHandleCannotBeOpenedException)

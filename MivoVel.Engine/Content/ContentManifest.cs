@@ -142,7 +142,7 @@ namespace MivoVel.Engine.Content
                 string xmlData = File.ReadAllText(manifestFile.FullName, Encoding.UTF8);
                 // An empty file gives null, the same result as a failed parse.
                 if (xmlData.Length > 0)
-                    manifest = (ContentManifest)Serialization.DeserializeObjectFromXml<ContentManifest>(xmlData);
+                    manifest = Serialization.DeserializeObjectFromXml<ContentManifest>(xmlData);
             }
             catch (Exception)
             {

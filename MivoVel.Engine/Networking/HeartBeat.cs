@@ -20,7 +20,7 @@ namespace MivoVel.Engine.Networking
                     ProtocolType.Udp);
 
                 byte[] buffer = Encoding.ASCII.GetBytes("DADMALIVE ");
-                buffer[buffer.Length - 1] = (byte)0;
+                buffer[buffer.Length - 1] = 0;
 
                 sock.SendTo(buffer, buffer.Length, SocketFlags.None, server);
 

@@ -223,7 +223,7 @@ namespace MivoVel.Engine.Networking
             {
                 using (BinaryWriter bw = new BinaryWriter(ms))
                 {
-                    bw.Write((Int32)packetData.Length);
+                    bw.Write(packetData.Length);
                     bw.Write(packetData);
                 }
 

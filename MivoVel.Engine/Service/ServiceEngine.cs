@@ -937,7 +937,6 @@ namespace MivoVel.Engine.Service
                                         if (archiveFile.Exists && archiveFile.Length == entry.Info.FileSize)
                                         {
                                             LogMessageGenerator.Generate(this, EventLogEntryType.Information, "Consuming: " + archiveFile.FullName);
-                                            ContentInstaller installer = new ContentInstaller(myDocsPath);
                                             
                                             MivoVel.Engine.Transactions.Logic.TransactionConsumeContent tInstall = new MivoVel.Engine.Transactions.Logic.TransactionConsumeContent();
                                             tInstall.Info = entry.Info;
@@ -1177,7 +1176,7 @@ namespace MivoVel.Engine.Service
             bool criticalTransaction = false;
             if (_controlServer != null)
             {
-                numClients = (int)_controlServer.NumConnectedClients;
+                numClients = _controlServer.NumConnectedClients;
             }
 
             if (AppSettings.FinishDownloadsAfterShutdown)

@@ -117,7 +117,7 @@ namespace MivoVel.Engine.Utilities
                 file = new FileInfo(file.FullName);
                 if (file.Exists && file.Length == info.FileSize)
                 {
-                    SegmentHasher LocalFileInfoHash = new SegmentHasher((long)info.SegmentSize, file);
+                    SegmentHasher LocalFileInfoHash = new SegmentHasher(info.SegmentSize, file);
                     // Segments are compared index by index, so both lists must have the same
                     // count; otherwise null is returned rather than a partial list.
                     if (LocalFileInfoHash.Segments.Count == info.Segments.Count)

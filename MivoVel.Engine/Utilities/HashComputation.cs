@@ -59,7 +59,7 @@ namespace MivoVel.Engine.Utilities
 
                     while (bytesProcessed < file.Length)
                     {
-                        uint segmentLength = (uint)Math.Min(((long)file.Length - bytesProcessed), segmentSize);
+                        uint segmentLength = (uint)Math.Min((file.Length - bytesProcessed), segmentSize);
                         int bytesRead = fs.Read(buffer, 0, (int)segmentLength);
                         if (bytesRead > 0)
                         {

@@ -90,7 +90,7 @@ namespace MivoVel.Engine.Utilities
                 }
                 else
                 {
-                    bOK = false; ;
+                    bOK = false;
                     sError = "Xml Root node was null!";
                 }
             }

@@ -35,7 +35,7 @@ namespace MivoVel.Engine.Utilities
             }
             else
             {
-                writer.Write((int)0);
+                writer.Write(0);
             }
         }
 
@@ -66,7 +66,7 @@ namespace MivoVel.Engine.Utilities
             }
             else
             {
-                writer.Write((int)0);
+                writer.Write(0);
             }
         }
 

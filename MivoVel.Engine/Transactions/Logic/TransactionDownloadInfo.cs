@@ -139,7 +139,7 @@ namespace MivoVel.Engine.Transactions.Logic
                 if (session.UserData != null && session.UserData is TransactionDownloadInfoUserData)
                 {
                     TransactionDownloadInfoUserData userData = (TransactionDownloadInfoUserData)session.UserData;
-                    FileInfo fileInfo = new FileInfo(((DownloadSession)sender).DownloadingTo);
+                    FileInfo fileInfo = new FileInfo(session.DownloadingTo);
                     _info = ArchiveInfo.LoadFromFileInfo(fileInfo);
                     if (_info != null)
                     {
